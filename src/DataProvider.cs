@@ -293,7 +293,7 @@ namespace BinaryLib
 							{
 								try
 								{
-									instance.GetType().InvokeMember(reader.GetName(i), BindingFlags.SetProperty, null, instance, new object[] {reader.GetValue(i)});
+									instance.GetType().InvokeMember(reader.GetName(i), BindingFlags.SetProperty, null, instance, new object[] {ToPropertyType(objecttype, reader.GetName(i), reader.GetValue(i))});
 								}
 								catch(MissingMemberException ex)
 								{
@@ -327,7 +327,7 @@ namespace BinaryLib
 							{
 								try
 								{
-									instance.GetType().InvokeMember(reader.GetName(i), BindingFlags.SetProperty, null, instance, new object[] {reader.GetValue(i)});
+									instance.GetType().InvokeMember(reader.GetName(i), BindingFlags.SetProperty, null, instance, new object[] {ToPropertyType(objecttype, reader.GetName(i), reader.GetValue(i))});
 								}
 								catch(MissingMemberException ex)
 								{
@@ -374,7 +374,7 @@ namespace BinaryLib
 							{
 								try
 								{
-									instance.GetType().InvokeMember(reader.GetName(i), BindingFlags.SetProperty, null, instance, new object[] {reader.GetValue(i)});
+									instance.GetType().InvokeMember(reader.GetName(i), BindingFlags.SetProperty, null, instance, new object[] {ToPropertyType(objecttype, reader.GetName(i), reader.GetValue(i))});
 								}
 								catch(MissingMemberException ex)
 								{
@@ -410,7 +410,7 @@ namespace BinaryLib
 							{
 								try
 								{
-									instance.GetType().InvokeMember(reader.GetName(i), BindingFlags.SetProperty, null, instance, new object[] {reader.GetValue(i)});
+									instance.GetType().InvokeMember(reader.GetName(i), BindingFlags.SetProperty, null, instance, new object[] {ToPropertyType(objecttype, reader.GetName(i), reader.GetValue(i))});
 								}
 								catch(MissingMemberException ex)
 								{
@@ -424,6 +424,16 @@ namespace BinaryLib
 					return list;
 				}
 			}
+		}
+
+		/// <summary>
+		/// A column value as the type of the property it is handed to, e.g. a CHAR(1) string as a
+		/// char.
+		/// </summary>
+		private static object ToPropertyType(Type objecttype, string name, object value)
+		{
+			PropertyInfo property = objecttype.GetProperty(name);
+			return property == null ? value : Convert.ChangeType(value, property.PropertyType);
 		}
 
 		#endregion

@@ -48,10 +48,7 @@ namespace BinaryLib
       Init();
     }
     
-    /// <summary>
-    /// The connection string is not passed to the base here, unlike the other access classes.
-    /// </summary>
-    public clsCollectionPaths(string connectionString) 
+    public clsCollectionPaths(string connectionString) : base(connectionString)
     {
       Init();
     }
@@ -128,7 +125,7 @@ namespace BinaryLib
 
     public int AddProc()
     {
-      string sql = "call spAddCollPath (defid,pth)";
+      string sql = "spAddCollPath";
       MySqlConnection conn  = new MySqlConnection(pptGlobal.userConnect);
       MySqlCommand cmd = new MySqlCommand(sql,conn);
       int retValue = 0;

@@ -231,13 +231,8 @@ namespace BinaryLib
       {
         try
         {
-          // Add() already inserts the path row; the steps that follow read the last insert id
-          // again and add the path a second time.
+          // Add() inserts the path row too.
           Add();
-          DefId = (uint)GetLastInsert();
-          CollectionPaths.Path = PathToTopDir;
-          CollectionPaths.DefId = (int)DefId;
-          CollectionPaths.Add();
           return DefId;
         }
         catch(MySqlException ex)

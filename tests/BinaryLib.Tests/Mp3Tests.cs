@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BinaryLib;
+using Xunit;
+
+namespace BinaryLib.Tests
+{
+    public class Mp3Tests
+    {
+        static readonly byte[] Jpeg = { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
+
+        /// <summary>
+        /// A text frame: its encoding byte 0, then the text.
+        /// </summary>
+        static byte[] Text(string value)
+        {
+            return new byte[] { 0 }.Concat(Encoding.ASCII.GetBytes(value)).ToArray();
+        }
+
+        static byte[] Frame(string id, byte[] content, int sizeBytes, bool flags)
+        {
+            byte[] size = BitConverter.GetBytes(content.Length).Reverse().Skip(4 - sizeBytes).ToArray();
+            return Encoding.ASCII.GetBytes(id).Concat(size).Concat(flags ? new byte[2] : new byte[0]).Concat(content).ToArray();
+        }
+
+        /// <summary>
+        /// Writes the frames behind a 10-byte ID3 header with some padding after them, and reads
+        /// them back frame by frame until "No more tags".
+        /// </summary>
+        static List<clsMP3v2Tag> WriteAndRead(byte version, int idBytes, params byte[][] frames)
+        {
+            string file = Path.GetTempFileName();
+            byte[] body = frames.SelectMany(f => f).Concat(new byte[16]).ToArray();
+            File.WriteAllBytes(file, new byte[] { (byte)'I', (byte)'D', (byte)'3', version, 0, 0, 0, 0, 0, (byte)body.Length }.Concat(body).ToArray());
+            List<clsMP3v2Tag> read = new List<clsMP3v2Tag>();
+            FileStream fs = new FileStream(file, FileMode.Open);
+            try
+            {
+                fs.Position = 10;
+                while (true)
+                {
+                    clsMP3v2Tag tag = new clsMP3v2Tag(ref fs, idBytes, idBytes == 4 ? 2 : 0);
+                    try
+                    {
+                        tag.getTag();
+                    }
+                    catch (Exception e) when (e.Message == "No more tags")
+                    {
+                        return read;
+                    }
+                    read.Add(tag);
+                }
+            }
+            finally
+            {
+                fs.Close();
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void ReadsTheFramesOfAnId3v23Tag()
+        {
+            byte[] apic = new byte[] { 0 }.Concat(Encoding.ASCII.GetBytes("image/jpeg")).Concat(new byte[] { 0, 3, 0 }).Concat(Jpeg).ToArray();
+            List<clsMP3v2Tag> frames = WriteAndRead(3, 4,
+                Frame("TIT2", Text("Song title"), 4, true),
+                Frame("TPE1", Text("A/B"), 4, true),
+                Frame("TCON", Text("(17)(20)"), 4, true),
+                Frame("TLEN", Text("3723000"), 4, true),
+                Frame("APIC", apic, 4, true));
+
+            Assert.Equal(new[] { "TIT2", "TPE1", "TCON", "TLEN", "APIC" }, frames.Select(f => f.Tag));
+            Assert.Equal(new[] { "Song title" }, frames[0].Decoded);
+            Assert.Equal(new[] { "A", "B" }, frames[1].Decoded);
+            Assert.Equal(new[] { "Rock", "Alternative" }, frames[2].Decoded.Where(g => g != null));
+            Assert.Equal(new[] { "1:02:03" }, frames[3].Decoded);
+
+            string image = Path.GetTempFileName();
+            Assert.True(frames[4].saveImage(image));
+            Assert.Equal(Jpeg, File.ReadAllBytes(image));
+            File.Delete(image);
+        }
+
+        [Fact]
+        public void ReadsAThreeLetterFrameOfAnId3v22Tag()
+        {
+            clsMP3v2Tag frame = WriteAndRead(2, 3, Frame("TT2", Text("Old song"), 3, false)).Single();
+            Assert.Equal(("TT2", "Song", "Old song"), (frame.Tag, frame.fe.dbColumnName, frame.Decoded[0]));
+        }
+
+        [Fact]
+        public void GenresByNumberAndCode()
+        {
+            Assert.Equal(new[] { "Remix", "Cover", "192", "Free text" },
+                new[] { "RX", "CR", "192", "Free text" }.Select(clsMP3Genre.Genre));
+        }
+    }
+}
