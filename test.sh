@@ -6,7 +6,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 STATE=${BINARYLIB_STATE:-/tmp/binarylib-db}
-DB_PORT=${BINARYLIB_DB_PORT:-3307}
+DB_PORT=${BINARYLIB_DB_PORT:-3306}
 export BINARYLIB_MYSQL=${BINARYLIB_MYSQL:-"server=127.0.0.1;port=$DB_PORT;user id=ppt;password=ppt;database=ppt"}
 
 sql() { mariadb --no-defaults -uroot --socket="$STATE/mariadb.sock" "$@"; }

@@ -232,9 +232,9 @@ namespace BinaryLib
 		{
 			IDbConnection connection = null;
 			IDbTransaction transaction = null;
-			try
+			using(IDbConnection newCon = connection = this.GetConnection())
 			{
-				using(IDbConnection newCon = connection = this.GetConnection())
+				try
 				{
 					connection.Open();
 					transaction = connection.BeginTransaction();
@@ -249,14 +249,15 @@ namespace BinaryLib
 					}
 					transaction.Commit();
 				}
-			}
-			catch(Exception ex)
-			{
-				if (transaction != null)
-					transaction.Rollback();
-				// 'throw ex' restarts the stack trace at this line, so the original throw site is
-				// lost.
-				throw ex;
+				catch(Exception ex)
+				{
+					// The rollback runs while the connection is still open.
+					if (transaction != null)
+						transaction.Rollback();
+					// 'throw ex' restarts the stack trace at this line, so the original throw site is
+					// lost.
+					throw ex;
+				}
 			}
 		}
 

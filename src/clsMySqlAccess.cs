@@ -146,7 +146,7 @@ namespace BinaryLib
                 }
             }
 
-            return d.ExecuteNonQuery(cmd);
+            return d.ExecuteScalar(cmd);
         }
 
         /// <summary>

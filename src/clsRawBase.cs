@@ -159,10 +159,8 @@ namespace BinaryLib
             {
                 ds.Tables[0].Rows[current][col.ColumnName] = ro[col.ColumnName];
             }
-            // AcceptChanges marks the row as unchanged, so the edit stays only in memory and the
-            // adapter never writes it to the database.
-            ds.Tables[0].Rows[current].AcceptChanges();
-            ds.Tables[0].AcceptChanges();
+            // The cursor's adapter writes the row through its command builder and accepts it.
+            da.Update(ds.Tables[0]);
         }
         public DataRow getNewRow()
         {
@@ -171,9 +169,7 @@ namespace BinaryLib
         public void insertRow(DataRow ro)
         {
             ds.Tables[0].Rows.Add(ro);
-            // The added row is accepted straight away, so it never reaches the database through
-            // the adapter either.
-            ds.AcceptChanges();
+            da.Update(ds.Tables[0]);
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace BinaryLib.Tests
     static class Db
     {
         public static readonly string Connect = Environment.GetEnvironmentVariable("BINARYLIB_MYSQL")
-            ?? "server=127.0.0.1;port=3307;user id=ppt;password=ppt;database=ppt";
+            ?? "server=127.0.0.1;port=3306;user id=ppt;password=ppt;database=ppt";
 
         [ModuleInitializer]
         internal static void Init()
@@ -27,6 +27,22 @@ namespace BinaryLib.Tests
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
 
+        /// <summary>
+        /// A fresh table of three items: apple 3, pear 5, plum 7 (ids 1 to 3).
+        /// </summary>
+        public static void Items()
+        {
+            DataProvider provider = new DataProvider(Connect, DataProvider.DBType.MySql);
+            provider.ExecuteNonQuery("drop table if exists items");
+            provider.ExecuteNonQuery("create table items (id int auto_increment primary key, name varchar(50), qty int)");
+            provider.ExecuteNonQuery("insert into items (name, qty) values ('apple', 3), ('pear', 5), ('plum', 7)");
+        }
+
+        public static long Count(string where)
+        {
+            return Convert.ToInt64(new DataProvider(Connect, DataProvider.DBType.MySql).ExecuteScalar("select count(*) from items where " + where));
+        }
+
         public static object Scalar(string sql, string name, object value)
         {
             DataProvider provider = new DataProvider(Connect, DataProvider.DBType.MySql);
@@ -34,5 +50,15 @@ namespace BinaryLib.Tests
             cmd.AddParameter(name, value);
             return provider.ExecuteScalar(cmd);
         }
+    }
+
+    /// <summary>
+    /// A row of the items table, for the row-to-object mapping.
+    /// </summary>
+    public class Item
+    {
+        public int id { get; set; }
+        public string name { get; set; }
+        public int qty { get; set; }
     }
 }
