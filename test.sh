@@ -7,7 +7,9 @@ set -euo pipefail
 cd "$(dirname "$0")"
 STATE=${BINARYLIB_STATE:-/tmp/binarylib-db}
 DB_PORT=${BINARYLIB_DB_PORT:-3306}
+SQL_PORT=${BINARYLIB_SQL_PORT:-14330}
 export BINARYLIB_MYSQL=${BINARYLIB_MYSQL:-"server=127.0.0.1;port=$DB_PORT;user id=ppt;password=ppt;database=ppt"}
+export BINARYLIB_SQLSERVER=${BINARYLIB_SQLSERVER:-"Server=127.0.0.1,$SQL_PORT;User ID=ppt;Password=ppt;Encrypt=false"}
 
 sql() { mariadb --no-defaults -uroot --socket="$STATE/mariadb.sock" "$@"; }
 
@@ -30,7 +32,16 @@ start() {
   done
   sql <src/ppt.sql
   sql -e "CREATE USER 'ppt'@'127.0.0.1' IDENTIFIED BY 'ppt'; GRANT ALL ON ppt.* TO 'ppt'@'127.0.0.1';"
+  # The SQL Server stand-in (stubs/SqlServerStandIn) hands every statement to MariaDB.
+  dotnet build stubs/SqlServerStandIn -o "$STATE/standin" >"$STATE/standin-build.log"
+  dotnet "$STATE/standin/SqlServerStandIn.dll" "$SQL_PORT" "$BINARYLIB_MYSQL" >"$STATE/standin.log" 2>&1 &
+  echo $! >"$STATE/standin.pid"
+  for _ in $(seq 60); do
+    (exec 3<>"/dev/tcp/127.0.0.1/$SQL_PORT") 2>/dev/null && break
+    sleep 0.5
+  done
   echo "MariaDB runs on 127.0.0.1:$DB_PORT; connection string: $BINARYLIB_MYSQL"
+  echo "The SQL Server stand-in runs on 127.0.0.1:$SQL_PORT; connection string: $BINARYLIB_SQLSERVER"
 }
 
 stop() {

@@ -258,10 +258,6 @@ namespace BinaryLib
             return new List<object>();
         }
 
-        /// <summary>
-        /// The name is compared exactly against the stored lowercase keys, so a mixed-case name
-        /// matches nothing here and returns an empty list.
-        /// </summary>
         public List<object> GetValueList(string columnName)
         {
             List<object> values = new List<object>();
@@ -602,20 +598,18 @@ namespace BinaryLib
 
         internal bool ContainsColumn(string columnName)
         {
-            return _sqlColumnIndex.ContainsValue(columnName);
+            return _sqlColumnIndex.ContainsValue(columnName.ToLower());
         }
 
         int ColumnNumber(string columnName)
         {
-            foreach (KeyValuePair<int, string> keyValuePair in _sqlColumnIndex) if (keyValuePair.Value == columnName) return keyValuePair.Key;
+            foreach (KeyValuePair<int, string> keyValuePair in _sqlColumnIndex) if (keyValuePair.Value == columnName.ToLower()) return keyValuePair.Key;
             return -1;
         }
 
         #region Value Get
         /// <summary>
-        /// Contains is checked with the lowercased name but ColumnNumber uses the name as given. A
-        /// mixed-case name that passes the check gets -1, and indexing with -1 throws
-        /// KeyNotFoundException.
+        /// Names are looked up lowercased, as they are stored, so case doesn't matter.
         /// </summary>
         internal object GetValue(string columnName)
         {

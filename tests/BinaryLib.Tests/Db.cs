@@ -16,6 +16,12 @@ namespace BinaryLib.Tests
         public static readonly string Connect = Environment.GetEnvironmentVariable("BINARYLIB_MYSQL")
             ?? "server=127.0.0.1;port=3306;user id=ppt;password=ppt;database=ppt";
 
+        /// <summary>
+        /// The SQL Server stand-in that test.sh starts beside MariaDB.
+        /// </summary>
+        public static readonly string SqlServer = Environment.GetEnvironmentVariable("BINARYLIB_SQLSERVER")
+            ?? "Server=127.0.0.1,14330;User ID=ppt;Password=ppt;Encrypt=false";
+
         [ModuleInitializer]
         internal static void Init()
         {
