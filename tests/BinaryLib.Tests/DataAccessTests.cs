@@ -83,20 +83,10 @@ namespace BinaryLib.Tests
         }
     }
 
-    public class DataProviderTests
+    public class DataProviderTests : ProviderTests
     {
-        readonly DataProvider provider = new DataProvider(Db.Connect, DataProvider.DBType.MySql);
-
-        public DataProviderTests()
+        public DataProviderTests() : base(Db.Connect, DataProvider.DBType.MySql)
         {
-            Db.Items();
-        }
-
-        DataProvider.Command Command(string sql, string name, object value)
-        {
-            DataProvider.Command cmd = provider.CreateCommand(sql);
-            cmd.AddParameter(name, value);
-            return cmd;
         }
 
         [Fact]

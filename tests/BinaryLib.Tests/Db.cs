@@ -67,4 +67,25 @@ namespace BinaryLib.Tests
         public string name { get; set; }
         public int qty { get; set; }
     }
+
+    /// <summary>
+    /// A DataProvider on a fresh items table, and commands with one parameter.
+    /// </summary>
+    public abstract class ProviderTests
+    {
+        protected readonly DataProvider provider;
+
+        protected ProviderTests(string connect, DataProvider.DBType type)
+        {
+            provider = new DataProvider(connect, type);
+            Db.Items();
+        }
+
+        protected DataProvider.Command Command(string sql, string name, object value)
+        {
+            DataProvider.Command cmd = provider.CreateCommand(sql);
+            cmd.AddParameter(name, value);
+            return cmd;
+        }
+    }
 }

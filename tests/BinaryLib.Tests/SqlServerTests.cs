@@ -80,20 +80,10 @@ namespace BinaryLib.Tests
         }
     }
 
-    public class SqlServerProviderTests
+    public class SqlServerProviderTests : ProviderTests
     {
-        readonly DataProvider provider = new DataProvider(Db.SqlServer, DataProvider.DBType.SqlServer);
-
-        public SqlServerProviderTests()
+        public SqlServerProviderTests() : base(Db.SqlServer, DataProvider.DBType.SqlServer)
         {
-            Db.Items();
-        }
-
-        DataProvider.Command Command(string sql, string name, object value)
-        {
-            DataProvider.Command cmd = provider.CreateCommand(sql);
-            cmd.AddParameter(name, value);
-            return cmd;
         }
 
         [Fact]
