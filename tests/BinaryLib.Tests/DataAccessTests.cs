@@ -18,6 +18,14 @@ namespace BinaryLib.Tests
         }
 
         [Fact]
+        public void SignsOnWithAUserAndPasswordAtTheGlobalServer()
+        {
+            MySqlConnectionStringBuilder csb = new MySqlConnectionStringBuilder(Db.Connect);
+            Assert.Equal(1L, Convert.ToInt64(new clsMySqlAccess(csb.UserID, csb.Password).Scalar("select 1")));
+            Assert.Throws<MySqlException>(() => new clsMySqlAccess(csb.UserID, "wrong").Scalar("select 1"));
+        }
+
+        [Fact]
         public void QueryDsAndItsColumnAsAList()
         {
             Assert.Equal(new[] { "apple", "pear", "plum" }, access.QueryDsForList(access.QueryDS("select name from items order by id"), "name"));
