@@ -22,6 +22,8 @@ namespace BinaryLib.Tests
         public static readonly string SqlServer = Environment.GetEnvironmentVariable("BINARYLIB_SQLSERVER")
             ?? "Server=127.0.0.1,14330;User ID=ppt;Password=ppt;Encrypt=false";
 
+        static readonly DataProvider MySql = new DataProvider(Connect, DataProvider.DBType.MySql);
+
         [ModuleInitializer]
         internal static void Init()
         {
@@ -38,23 +40,29 @@ namespace BinaryLib.Tests
         /// </summary>
         public static void Items()
         {
-            DataProvider provider = new DataProvider(Connect, DataProvider.DBType.MySql);
-            provider.ExecuteNonQuery("drop table if exists items");
-            provider.ExecuteNonQuery("create table items (id int auto_increment primary key, name varchar(50), qty int)");
-            provider.ExecuteNonQuery("insert into items (name, qty) values ('apple', 3), ('pear', 5), ('plum', 7)");
+            MySql.ExecuteNonQuery("drop table if exists items");
+            MySql.ExecuteNonQuery("create table items (id int auto_increment primary key, name varchar(50), qty int)");
+            MySql.ExecuteNonQuery("insert into items (name, qty) values ('apple', 3), ('pear', 5), ('plum', 7)");
         }
 
         public static long Count(string where)
         {
-            return Convert.ToInt64(new DataProvider(Connect, DataProvider.DBType.MySql).ExecuteScalar("select count(*) from items where " + where));
+            return Convert.ToInt64(MySql.ExecuteScalar("select count(*) from items where " + where));
         }
 
         public static object Scalar(string sql, string name, object value)
         {
-            DataProvider provider = new DataProvider(Connect, DataProvider.DBType.MySql);
+            return MySql.ExecuteScalar(Command(MySql, sql, name, value));
+        }
+
+        /// <summary>
+        /// A command of the provider's with one parameter.
+        /// </summary>
+        public static DataProvider.Command Command(DataProvider provider, string sql, string name, object value)
+        {
             DataProvider.Command cmd = provider.CreateCommand(sql);
             cmd.AddParameter(name, value);
-            return provider.ExecuteScalar(cmd);
+            return cmd;
         }
     }
 
@@ -69,7 +77,7 @@ namespace BinaryLib.Tests
     }
 
     /// <summary>
-    /// A DataProvider on a fresh items table, and commands with one parameter.
+    /// A DataProvider on a fresh items table.
     /// </summary>
     public abstract class ProviderTests
     {
@@ -83,9 +91,7 @@ namespace BinaryLib.Tests
 
         protected DataProvider.Command Command(string sql, string name, object value)
         {
-            DataProvider.Command cmd = provider.CreateCommand(sql);
-            cmd.AddParameter(name, value);
-            return cmd;
+            return Db.Command(provider, sql, name, value);
         }
     }
 }
