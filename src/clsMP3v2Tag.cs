@@ -400,7 +400,7 @@ namespace BinaryLib
                 sliceString();
 
             }
-            else if(fe.tagName == "TCON")
+            else if(fe.tagName == "TCON" || fe.tagName == "TCO")
             {
                 decodeGenres();
             }
@@ -408,7 +408,7 @@ namespace BinaryLib
             {
                 domillisecs();
             }
-            else if(fe.tagName == "TOLY" || fe.tagName == "TOPE" || fe.tagName == "TPE1" || fe.tagName == "TPOS" || fe.tagName == "TRCK")
+            else if(fe.tagName == "TOLY" || fe.tagName == "TOPE" || fe.tagName == "TPE1" || fe.tagName == "TPOS" || fe.tagName == "TRCK" || fe.tagName == "TP1" || fe.tagName == "TRK")
             {
                 sliceString();
             }

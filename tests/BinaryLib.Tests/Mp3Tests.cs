@@ -87,8 +87,11 @@ namespace BinaryLib.Tests
         [Fact]
         public void ReadsAThreeLetterFrameOfAnId3v22Tag()
         {
-            clsMP3v2Tag frame = WriteAndRead(2, 3, Frame("TT2", Text("Old song"), 3, false)).Single();
-            Assert.Equal(("TT2", "Song", "Old song"), (frame.Tag, frame.fe.dbColumnName, frame.Decoded[0]));
+            List<clsMP3v2Tag> frames = WriteAndRead(2, 3, Frame("TT2", Text("Old song"), 3, false),
+                Frame("TP1", Text("Cy/Di"), 3, false), Frame("TCO", Text("(17)"), 3, false));
+            Assert.Equal(("TT2", "Song", "Old song"), (frames[0].Tag, frames[0].fe.dbColumnName, frames[0].Decoded[0]));
+            Assert.Equal(new[] { "Cy", "Di" }, frames[1].Decoded);
+            Assert.Equal(new[] { "Rock" }, frames[2].Decoded.Where(g => g != null));
         }
 
         [Fact]
