@@ -90,7 +90,7 @@ public class frameEntry
       frames.Add("TEN" ,new frameEntry("TEN" ,"EncodedBy"));
       frames.Add("TEXT",new frameEntry("TEXT","LyricistWriter",true));
       frames.Add("TFLT",new frameEntry("TFLT","FileType"));
-      frames.Add("TIME",new frameEntry("TIME","AudioEncryption"));
+      frames.Add("TIME",new frameEntry("TIME","Time"));
       frames.Add("TIT1",new frameEntry("TIT1","ContentGroupDesc"));
       frames.Add("TIT2",new frameEntry("TIT2","Song"));
       frames.Add("TT2" ,new frameEntry("TT2" ,"Song"));

@@ -319,6 +319,8 @@ namespace BinaryLib
                 {
                     mp3.Read(raw, 0, 4);
                     UncompressedSize = cvtLen(raw);
+                    // These 4 bytes count in the frame size, so the content is 4 bytes shorter.
+                    Length -= 4;
                 }
 
                 EncryptionType = 0;
@@ -327,17 +329,19 @@ namespace BinaryLib
                     raw = new byte[1];
                     mp3.Read(raw, 0, 1);
                     EncryptionType = raw[0];
+                    Length -= 1;
                 }
 
 
             }
 
-            // The frame header is 6 bytes (3 ID + 3 size) or 10 bytes (4 ID + 4 size + 2 flags).
-            // For example, 100 bytes of content gives a FrameLength of 110.
+            // The frame header is 6 bytes (3 ID + 3 size) or 10 bytes (4 ID + 4 size + 2 flags),
+            // plus the size and method bytes read above. For example, 100 bytes of content gives a
+            // FrameLength of 110.
             if (tagLblSize == 3)
                 FrameLength = (Length + 6);
             else
-                FrameLength = (Length + 10);
+                FrameLength = (Length + 10 + (IsCompressed ? 4 : 0) + (isencrypted ? 1 : 0));
 
             // Rejects sizes that are zero or larger than what remains in the file, which also
             // catches garbage read past the last frame.
@@ -420,8 +424,9 @@ namespace BinaryLib
 
         /// <summary>
         /// Looks for a MIME type such as "image/jpeg" in the first 40 bytes. The image data is
-        /// taken to start at the first 0xFF byte after it, which is a JPEG start marker, and the
-        /// frame's content is cut down to just that data.
+        /// taken to start at the first byte after it that starts its type, 0x89 for a PNG and 0xFF
+        /// (a JPEG start marker) for the others, and the frame's content is cut down to just that
+        /// data.
         /// </summary>
         private void doimage()
         {
@@ -436,6 +441,8 @@ namespace BinaryLib
             int last = 0;
 
             int first = substr.IndexOf("image/");
+            // The type follows "image/"; a plain "jpg" or "png" found below is the type itself.
+            int skip = first == -1 ? 0 : 6;
 
             // The ASCII text has already been lowercased, so the uppercase "JPG" search below can
             // never match.
@@ -450,19 +457,21 @@ namespace BinaryLib
 
             // When no type is found, or it would run past the scanned text, the frame is treated
             // as a link and isimage stays false.
-            if (first == -1 || first + 9 > substr.Length)
+            if (first == -1 || first + skip + 3 > substr.Length)
             {
                 ImageType = "LNK";
 
             }
             else
             {
-                // Takes the three characters after "image/", e.g. "jpe" from "image/jpeg".
-                string imtype = substr.Substring(first + 6, 3);
+                // Takes the three characters after "image/", e.g. "jpe" from "image/jpeg", or the
+                // plain type.
+                string imtype = substr.Substring(first + skip, 3);
+                byte start = (byte)(imtype == "png" ? 0x89 : 0xff);
 
-                last = first + 9;
+                last = first + skip + 3;
 
-                while(last < rawContent.Length && rawContent[last] != 0xff)
+                while(last < rawContent.Length && rawContent[last] != start)
                     last++;
 
 
@@ -569,11 +578,12 @@ namespace BinaryLib
         private void decodeGenres()
         {
 
-            // A genre that does not start with "(" is kept as free text.
-            if (content.Substring(0, 1) != "(")
+            // A genre that does not start with "(", or is empty, is kept as free text.
+            if (!content.StartsWith("("))
             {
                 decodedValue = new string[1];
                 decodedValue[0] = Content;
+                isdecoded = true;
             }
             else
                 sliceGenre();

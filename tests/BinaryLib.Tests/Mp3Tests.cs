@@ -11,6 +11,12 @@ namespace BinaryLib.Tests
     public class Mp3Tests
     {
         static readonly byte[] Jpeg = { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
+        static readonly byte[] Png = { 0x89, (byte)'P', (byte)'N', (byte)'G', 0xFF, 1 };
+
+        static byte[] Picture(string mime, byte[] image)
+        {
+            return new byte[] { 0 }.Concat(Encoding.ASCII.GetBytes(mime)).Concat(new byte[] { 0, 3, 0 }).Concat(image).ToArray();
+        }
 
         /// <summary>
         /// A text frame: its encoding byte 0, then the text.
@@ -64,15 +70,21 @@ namespace BinaryLib.Tests
         [Fact]
         public void ReadsTheFramesOfAnId3v23Tag()
         {
-            byte[] apic = new byte[] { 0 }.Concat(Encoding.ASCII.GetBytes("image/jpeg")).Concat(new byte[] { 0, 3, 0 }).Concat(Jpeg).ToArray();
+            // A compressed frame: its size counts the 4 bytes of the uncompressed size.
+            byte[] compressed = Frame("PRIV", new byte[] { 0, 0, 0, 9, 7, 8 }, 4, true);
+            compressed[9] = 0x80;
             List<clsMP3v2Tag> frames = WriteAndRead(3, 4,
                 Frame("TIT2", Text("Song title"), 4, true),
                 Frame("TPE1", Text("A/B"), 4, true),
                 Frame("TCON", Text("(17)(20)"), 4, true),
                 Frame("TLEN", Text("3723000"), 4, true),
-                Frame("APIC", apic, 4, true));
+                Frame("APIC", Picture("image/jpeg", Jpeg), 4, true),
+                compressed,
+                Frame("TIME", Text("1230"), 4, true),
+                Frame("TCON", Text(""), 4, true),
+                Frame("APIC", Picture("image/png", Png), 4, true));
 
-            Assert.Equal(new[] { "TIT2", "TPE1", "TCON", "TLEN", "APIC" }, frames.Select(f => f.Tag));
+            Assert.Equal(new[] { "TIT2", "TPE1", "TCON", "TLEN", "APIC", "PRIV", "TIME", "TCON", "APIC" }, frames.Select(f => f.Tag));
             Assert.Equal(new[] { "Song title" }, frames[0].Decoded);
             Assert.Equal(new[] { "A", "B" }, frames[1].Decoded);
             Assert.Equal(new[] { "Rock", "Alternative" }, frames[2].Decoded.Where(g => g != null));
@@ -81,7 +93,13 @@ namespace BinaryLib.Tests
             string image = Path.GetTempFileName();
             Assert.True(frames[4].saveImage(image));
             Assert.Equal(Jpeg, File.ReadAllBytes(image));
+            Assert.True(frames[8].saveImage(image));
+            Assert.Equal(Png, File.ReadAllBytes(image));
             File.Delete(image);
+
+            Assert.Equal(new byte[] { 7, 8 }, frames[5].RawContent);
+            Assert.Equal("Time", frames[6].fe.dbColumnName);
+            Assert.Equal(new[] { "" }, frames[7].Decoded);
         }
 
         [Fact]
