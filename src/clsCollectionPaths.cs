@@ -82,9 +82,8 @@ namespace BinaryLib
 			SqlCount = "select count(*) from ppt.collectionPaths;";
 			SqlDelete = "delete from ppt.collectionPaths where DefId = '{0}';";
 			SqlInsert = "insert into ppt.collectionPaths (`ukey`,`DefId`,`Path`) values (NULL,{0},'{1}');";
-			// DefId fills both the set and where clauses, so all path rows for this DefId are
-			// overwritten.
-			SqlUpdate = "update ppt.collectionPaths set DefId = {0},Path = '{1}' where DefId = {0};";
+			// Only this path row, by its ukey, is updated; other PCs' rows for the DefId stay.
+			SqlUpdate = "update ppt.collectionPaths set DefId = {0},Path = '{1}' where ukey = {2};";
 			Sql = "select * from ppt.collectionPaths;";
 			_ukey=0;
 		}
@@ -197,7 +196,8 @@ namespace BinaryLib
     {
       string sSql = string.Format(SqlUpdate,
                                   DefId.ToString(),
-                                  sqlPath());
+                                  sqlPath(),
+                                  ukey.ToString());
       return UpdateRow(sSql);
     }
 

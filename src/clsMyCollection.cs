@@ -214,13 +214,14 @@ namespace BinaryLib
 				catch(MySqlException ex)
 				{
 					Debug.WriteLine(ex.Message);
+					throw;
 				}
 			}
 			return DefId;
 		}
     /// <summary>
     /// Unlike Add(), this also requires a top-level path and returns 0 on failure rather than the
-    /// old DefId.
+    /// old DefId or the MySqlException.
     /// </summary>
     public uint Add(string nm, string drive, string pth)
     {

@@ -3,12 +3,12 @@ using System;
 namespace BinaryLib
 {
   /// <summary>
-  /// Stores a path with single quotes escaped for use in MySQL string literals.
+  /// Stores a path with single quotes and backslashes escaped for use in MySQL string literals.
   /// </summary>
   public class clsPaths
   { 
     //MySQL Paths need to be xlated before inserting. We
-    //replace any "'" literals with "\'", unless the path is already escaped.
+    //replace any "\" with "\\" and any "'" literals with "\'".
     private string _path;
 
     public string Path
@@ -23,14 +23,14 @@ namespace BinaryLib
     }
     private string xlate(string s)
 		{
-			// If the path already contains an escaped quote, it is left unchanged, so mixed
-			// escaped and bare quotes remain as given.
-			if (s.IndexOf("\\'") == -1 )
+			// Backslashes go first, so a path's own backslash before a quote stays a backslash.
+			if (s.IndexOf("\\") != -1 )
 			{
-        if (s.IndexOf("'") != -1) 
-        {
-          s = s.Replace("'", @"\'");
-        }
+        s = s.Replace(@"\", @"\\");
+			}
+			if (s.IndexOf("'") != -1) 
+			{
+        s = s.Replace("'", @"\'");
 			}
 			return s;
 		}

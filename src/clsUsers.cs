@@ -18,14 +18,14 @@ namespace BinaryLib
 			set{_dbuser = value;}
 		}
 		/// <summary>
-		/// A char value of 0 is stored as 'Y', so an unset admin flag becomes admin.
+		/// A char value of 0 is stored as 'N', so an unset admin flag gives no admin rights.
 		/// </summary>
 		public char Admin
 		{
 			get{return _admin;}
 			set{
         _admin = Convert.ToChar(value);
-        if (_admin == 0) _admin = 'Y';
+        if (_admin == 0) _admin = 'N';
       } 
 		}
 		public string User
@@ -66,7 +66,7 @@ namespace BinaryLib
 			// pairs.
 			SqlDelete = "delete from users where Uid = '?id';";
 			SqlInsert = "insert into users (Uid,User,Admin,DbUser) values (NULL,'?uname','?admin','?dname');";
-			SqlUpdate = "update users set (User = '?uname', Admin = '?admin', DbName = '?dname) where Uid = '?id';";
+			SqlUpdate = "update users set User = '?uname', Admin = '?admin', DbUser = '?dname' where Uid = '?id';";
 			Sql = "select * from users;";
 		  Uid=0;
 		}

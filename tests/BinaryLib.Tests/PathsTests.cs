@@ -6,10 +6,10 @@ namespace BinaryLib.Tests
     public class PathsTests
     {
         [Fact]
-        public void ABareQuoteIsEscapedAndAnEscapedPathIsLeftAsGiven()
+        public void QuotesAndBackslashesAreEscaped()
         {
             Assert.Equal(@"/music/Guns N\' Roses", new clsPaths("/music/Guns N' Roses").Path);
-            Assert.Equal(@"/a\'b/c'd", new clsPaths(@"/a\'b/c'd").Path);
+            Assert.Equal(@"C:\\a\\\'b\\c\'d", new clsPaths(@"C:\a\'b\c'd").Path);
         }
     }
 }

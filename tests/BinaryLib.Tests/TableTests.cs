@@ -26,6 +26,11 @@ namespace BinaryLib.Tests
 
             clsUsers listed = new clsUsers(Db.Connect).Get().Cast<clsUsers>().Single(u => u.Uid == uid);
             Assert.Equal((name, 'N'), (listed.User, listed.Admin));
+
+            // An unset admin flag gives no admin rights.
+            int plain = new clsUsers(0, Db.Unique("user"), '\0', "db").Add();
+            byId.Get(plain);
+            Assert.Equal('N', byId.Admin);
         }
 
         [Fact]
@@ -84,6 +89,9 @@ namespace BinaryLib.Tests
             uint defId = coll.Add(name, "E:", "/top/" + name);
             Assert.True(defId > 0);
             Assert.Equal(1, PathRows(defId));
+
+            // A drive too long for its column fails the insert, so no id is handed back.
+            Assert.Equal(0u, coll.Add(name, new string('E', 300), "/top/" + name));
         }
 
         [Fact]
@@ -141,10 +149,13 @@ namespace BinaryLib.Tests
             path.Get(defId);
             Assert.Equal((ukey, "/first".Replace('/', Path.DirectorySeparatorChar)), (path.ukey, path.Path));
 
+            // Another PC's path to the same collection stays as it is.
+            int other = new clsCollectionPaths(Db.Connect).Add(defId, "/other");
             path.Path = "/second";
             Assert.Equal(1, path.Update());
             path.Get(defId);
             Assert.Equal("/second".Replace('/', Path.DirectorySeparatorChar), path.Path);
+            Assert.Equal("/other", Db.Scalar("select Path from collectionpaths where ukey = ?k", "?k", other));
         }
 
         [Fact]
