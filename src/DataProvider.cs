@@ -131,8 +131,8 @@ namespace BinaryLib
 		#region ExecuteReader
 
 		/// <summary>
-		/// The connection is not disposed here. CloseConnection ties its lifetime to the reader, so
-		/// the caller must close or dispose the reader.
+		/// The connection is not disposed here unless the command fails. CloseConnection ties its
+		/// lifetime to the reader, so the caller must close or dispose the reader.
 		/// </summary>
 		public System.Data.IDataReader ExecuteReader(string commandstring)
 		{
@@ -141,16 +141,33 @@ namespace BinaryLib
 
 			connection = this.GetConnection();
 			command = this.GetCommand(commandstring,connection);
-			connection.Open();
-			return command.ExecuteReader(CommandBehavior.CloseConnection);
+			try
+			{
+				connection.Open();
+				return command.ExecuteReader(CommandBehavior.CloseConnection);
+			}
+			catch
+			{
+				// No reader owns the connection yet, so it is disposed here.
+				connection.Dispose();
+				throw;
+			}
 		}
 
 		public System.Data.IDataReader ExecuteReader(DataProvider.Command command)
 		{
 			IDbConnection connection = this.GetConnection();
 			IDbCommand cmd = this.GetCommand(command, connection);
-			connection.Open();
-			return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+			try
+			{
+				connection.Open();
+				return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+			}
+			catch
+			{
+				connection.Dispose();
+				throw;
+			}
 		}
 
 		#endregion
@@ -486,9 +503,8 @@ namespace BinaryLib
 		}
 
 		/// <summary>
-		/// Parameters are copied from the Hashtable, so their order is not defined. OLE DB binds by
-		/// position, so it needs positional order and can mismatch when a command has more than one
-		/// parameter.
+		/// Parameters are copied in the order they were added, which OLE DB, binding by position,
+		/// needs.
 		/// </summary>
 		private IDbCommand GetCommand(DataProvider.Command command, IDbConnection connection)
 		{
@@ -499,14 +515,14 @@ namespace BinaryLib
 					cmd = new SqlCommand(command.CommandString,(SqlConnection)connection);
 					foreach(string key in command.Parameters.Keys)
 					{
-						 ((SqlCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key]);
+						 ((SqlCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key] ?? DBNull.Value);
 					}
 					return cmd;
 				case DBType.OleDb:
 					cmd = new OleDbCommand(command.CommandString,(OleDbConnection)connection);
 					foreach(string key in command.Parameters.Keys)
 					{
-						 ((OleDbCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key]);
+						 ((OleDbCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key] ?? DBNull.Value);
 					}
 					return cmd;
                 case DBType.MySql:
@@ -536,14 +552,14 @@ namespace BinaryLib
 					cmd = new SqlCommand(command.CommandString,(SqlConnection)connection,(SqlTransaction)transaction);
 					foreach(string key in command.Parameters.Keys)
 					{
-						((SqlCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key]);
+						((SqlCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key] ?? DBNull.Value);
 					}
 					return cmd;
 				case DBType.OleDb:
 					cmd = new OleDbCommand(command.CommandString,(OleDbConnection)connection,(OleDbTransaction)transaction);
 					foreach(string key in command.Parameters.Keys)
 					{
-						 ((OleDbCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key]);
+						 ((OleDbCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key] ?? DBNull.Value);
 					}
 					return cmd;
                 case DBType.MySql:
@@ -606,14 +622,14 @@ namespace BinaryLib
 
 			#region Parameters
 
-            public System.Collections.Hashtable Parameters
+            public System.Collections.Specialized.OrderedDictionary Parameters
             {
                 get
                 {
                     return mParameters;
                 }
             }
-            private System.Collections.Hashtable mParameters = new System.Collections.Hashtable();
+            private System.Collections.Specialized.OrderedDictionary mParameters = new System.Collections.Specialized.OrderedDictionary();
 
 			#endregion
 

@@ -81,8 +81,8 @@ namespace BinaryLib
                     cmd.CommandType = _commandType;
                     cmd.CommandText = _commandText;
 
-                    //add the params to the command
-                    foreach (KeyValuePair<string, object> keyValuePair in _parameters) cmd.Parameters.AddWithValue(keyValuePair.Key, keyValuePair.Value);
+                    //add the params to the command; a null value goes as DBNull, since a null one counts as not supplied
+                    foreach (KeyValuePair<string, object> keyValuePair in _parameters) cmd.Parameters.AddWithValue(keyValuePair.Key, keyValuePair.Value ?? DBNull.Value);
 
                     // With ReturnData false, no rows are read and Result stays empty after the
                     // run.

@@ -262,16 +262,18 @@ namespace BinaryLib
         }
 
         /// <summary>
-        /// Commands are made from the strings and all run in one transaction on a new connection.
+        /// Commands are made from the strings and all run in one transaction on a new connection,
+        /// which is disposed afterwards.
         /// </summary>
         public string runTransactions(string[] sqla)
         {
             
-            MySqlConnection conn = GetConnection();
-            
-            MySqlCommand[] cmda = GetCommandArray(conn, sqla);
- 
-            return runTransactions(conn, cmda);
+            using (MySqlConnection conn = GetConnection())
+            {
+                MySqlCommand[] cmda = GetCommandArray(conn, sqla);
+
+                return runTransactions(conn, cmda);
+            }
         }
 
         /// <summary>

@@ -80,12 +80,12 @@ namespace BinaryLib
                 da.FillSchema(ds, SchemaType.Mapped, tblname);
                 cb = new MySqlCommandBuilder(da);
                 da.Fill(ds, tblname);
-                // Close is skipped if Fill throws, which leaves csrConn open until it is
-                // collected.
+                // If Fill throws, the catch below closes csrConn.
                 csrConn.Close();
             }
             catch (Exception s)
             {
+                if (csrConn != null) csrConn.Close();
                 throw s;
             }
             return true;
@@ -197,6 +197,7 @@ namespace BinaryLib
             }
             catch
             {
+                if (slconn != null) slconn.Dispose();
                 throw;
             }
             // slconn is non-null here only if it was not reset after the fill, so this normally
@@ -258,6 +259,7 @@ namespace BinaryLib
             }
             catch
             {
+                if (slconn != null) slconn.Dispose();
                 throw;
             }
             if (slconn != null)
@@ -289,6 +291,7 @@ namespace BinaryLib
             }
             catch
             {
+                if (sconn != null) sconn.Dispose();
                 throw;
             }
             if (sconn != null)

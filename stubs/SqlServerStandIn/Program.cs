@@ -219,8 +219,10 @@ namespace SqlServerStandIn
                 while (!r.End)
                 {
                     string name = r.Chars(r.Byte());
-                    r.Byte();
-                    parameters.Add(new MySqlParameter(name == "" ? "@p" + parameters.Count : name, r.Value()));
+                    // Status 0x02: sent as DEFAULT, i.e. not supplied, as SqlClient sends a null value.
+                    bool supplied = (r.Byte() & 0x02) == 0;
+                    object value = r.Value();
+                    if (supplied) parameters.Add(new MySqlParameter(name == "" ? "@p" + parameters.Count : name, value));
                 }
             }
             catch (NotSupportedException e)

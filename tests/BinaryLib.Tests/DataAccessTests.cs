@@ -78,6 +78,11 @@ namespace BinaryLib.Tests
             string message = access.runTransactions(new[] { "delete from items where id = 3", "insert into no_such_table values (1)" });
             Assert.Contains("no_such_table", message);
             Assert.Equal(1, Db.Count("id = 3"));
+
+            // Each run hands its connection back, so a pool of one serves the next.
+            clsMySqlAccess single = new clsMySqlAccess(Db.Connect + ";Max Pool Size=1;Connection Timeout=2");
+            Assert.Equal("OK", single.runTransactions(new[] { "select 1" }));
+            Assert.Equal("OK", single.runTransactions(new[] { "select 1" }));
         }
 
         [Fact]

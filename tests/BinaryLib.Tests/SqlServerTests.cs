@@ -31,6 +31,9 @@ namespace BinaryLib.Tests
             Assert.Equal(new[] { 2L, 3L }, data.GetInt64List("ID"));
             Assert.True(data.IsNull("Missing"));
             Assert.Equal((0, ""), (data.GetInt32(1, "missing"), data.GetString(1, 2)));
+
+            // A null value is sent as NULL.
+            Assert.Equal(3, SqlReader.Create(Db.SqlServer, "select count(*) from items where @n is null").AddParam("@n", null).Execute().GetInt32(0));
         }
 
         [Fact]
@@ -91,6 +94,8 @@ namespace BinaryLib.Tests
         {
             Assert.Equal(3L, provider.ExecuteScalar("select count(*) from items"));
             Assert.Equal(1, provider.ExecuteNonQuery(Command("update items set name = @n where id = 2", "@n", "fig")));
+            Assert.Equal(1, provider.ExecuteNonQuery(Command("update items set name = @n where id = 3", "@n", null)));
+            Assert.Equal(1, Db.Count("name is null"));
             DataSet ds = provider.FillDataSet("select name from items order by id");
             Assert.Equal("fig", ds.Tables[0].Rows[1]["name"]);
         }
