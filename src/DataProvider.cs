@@ -515,14 +515,14 @@ namespace BinaryLib
 					cmd = new SqlCommand(command.CommandString,(SqlConnection)connection);
 					foreach(string key in command.Parameters.Keys)
 					{
-						 ((SqlCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key] ?? DBNull.Value);
+						 ((SqlCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key]);
 					}
 					return cmd;
 				case DBType.OleDb:
 					cmd = new OleDbCommand(command.CommandString,(OleDbConnection)connection);
 					foreach(string key in command.Parameters.Keys)
 					{
-						 ((OleDbCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key] ?? DBNull.Value);
+						 ((OleDbCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key]);
 					}
 					return cmd;
                 case DBType.MySql:
@@ -552,14 +552,14 @@ namespace BinaryLib
 					cmd = new SqlCommand(command.CommandString,(SqlConnection)connection,(SqlTransaction)transaction);
 					foreach(string key in command.Parameters.Keys)
 					{
-						((SqlCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key] ?? DBNull.Value);
+						((SqlCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key]);
 					}
 					return cmd;
 				case DBType.OleDb:
 					cmd = new OleDbCommand(command.CommandString,(OleDbConnection)connection,(OleDbTransaction)transaction);
 					foreach(string key in command.Parameters.Keys)
 					{
-						 ((OleDbCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key] ?? DBNull.Value);
+						 ((OleDbCommand)cmd).Parameters.AddWithValue(key,command.Parameters[key]);
 					}
 					return cmd;
                 case DBType.MySql:
@@ -669,11 +669,12 @@ namespace BinaryLib
 			#region AddParameter
 			/// <summary>
 			/// Setting the same name again replaces the earlier value instead of adding a
-			/// duplicate.
+			/// duplicate. A null value is kept as DBNull, since SQL Server and OLE DB take a null
+			/// one as not supplied.
 			/// </summary>
 			public void AddParameter(string parameter,object value)
 			{
-				this.Parameters[parameter] = value;
+				this.Parameters[parameter] = value ?? DBNull.Value;
 			}
 			#endregion
 
