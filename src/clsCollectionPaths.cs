@@ -70,7 +70,7 @@ namespace BinaryLib
     /// </summary>
     private string sqlPath()
     {
-      return _path == null ? "" : MySqlHelper.EscapeString(Path ?? "");
+      return _path == null ? "" : MySqlHelper.EscapeString(Path);
     }
     public bool IsValid()
     {

@@ -281,7 +281,7 @@ namespace BinaryLib
                 throw new Exception("Cannot read tag name");
 
             // there's always some blank space()
-            if (raw[0] == (byte)0x00)
+            if (raw[0] == 0x00)
                 throw new Exception("No more tags");
 
             Tag = xlate(raw);

@@ -24,7 +24,7 @@ namespace BinaryLib
 		{
 			get{return _admin;}
 			set{
-        _admin = Convert.ToChar(value);
+        _admin = value;
         if (_admin == 0) _admin = 'N';
       } 
 		}
