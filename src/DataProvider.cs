@@ -118,7 +118,7 @@ namespace BinaryLib
 		{
 			IDbConnection connection = null;
             IDbCommand cmd;
-			using(IDbConnection newCon = connection = this.GetConnection())
+			using(connection = this.GetConnection())
 			{
 				cmd = this.GetCommand(command,connection);
 				connection.Open();
@@ -190,7 +190,7 @@ namespace BinaryLib
 		{
 			IDbConnection connection = null;
             IDbCommand cmd;
-			using(IDbConnection newCon = connection = this.GetConnection())
+			using(connection = this.GetConnection())
 			{
 				cmd = this.GetCommand(command,connection);
 				connection.Open();
@@ -226,7 +226,7 @@ namespace BinaryLib
 			IDataAdapter adapter = null;
             IDbCommand cmd;
 			IDbConnection connection = null;
-			using(IDbConnection newCon = connection = this.GetConnection())
+			using(connection = this.GetConnection())
 			{
 				cmd = this.GetCommand(command,connection);
 				adapter = this.GetDataAdapter(cmd);
@@ -249,7 +249,7 @@ namespace BinaryLib
 		{
 			IDbConnection connection = null;
 			IDbTransaction transaction = null;
-			using(IDbConnection newCon = connection = this.GetConnection())
+			using(connection = this.GetConnection())
 			{
 				try
 				{
@@ -330,7 +330,7 @@ namespace BinaryLib
 		{
 			IDbConnection connection = null;
             IDbCommand cmd;
-			using(IDbConnection newCon = connection = this.GetConnection())
+			using(connection = this.GetConnection())
 			{
 				cmd = this.GetCommand(command,connection);
 				connection.Open();
@@ -412,7 +412,7 @@ namespace BinaryLib
 		{
 			IDbConnection connection = null;
             IDbCommand cmd;
-			using(IDbConnection newCon = connection = this.GetConnection())
+			using(connection = this.GetConnection())
 			{
 				cmd = this.GetCommand(command,connection);
 				connection.Open();

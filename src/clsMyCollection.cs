@@ -251,7 +251,7 @@ namespace BinaryLib
 		public void Update(string sql)
 		{
 			try{
-				long affectedRows = UpdateRow(sql);
+				UpdateRow(sql);
         CollectionPaths.DefId = (int)DefId;
         CollectionPaths.Path = PathToTopDir;
         CollectionPaths.Update();

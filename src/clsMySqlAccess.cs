@@ -254,9 +254,7 @@ namespace BinaryLib
 
             DataProvider d = new DataProvider(login.ConnectString, DbType);
 
-            Type oT = obj.GetType();
-
-            returnval = d.ReflectObject(sql, oT);
+            returnval = d.ReflectObject(sql, obj.GetType());
 
             return returnval;
         }
@@ -313,15 +311,10 @@ namespace BinaryLib
         public void runTransactions(DataProvider.Command[] cmds)
         {
             DataProvider d = new DataProvider(login.ConnectString, DbType);
-            DataProvider.Command[] cmd = new DataProvider.Command[cmds.Length];
-
-            // The array allocated above is replaced by the caller's array; the commands are not
-            // copied.
-            cmd = cmds;
 
             try
             {
-                d.ExecuteTransaction(cmd);
+                d.ExecuteTransaction(cmds);
             }
             catch (Exception exp)
             {
