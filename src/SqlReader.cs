@@ -48,7 +48,7 @@ namespace BinaryLib
         }
 
         /// <summary>
-        /// This constructor has no callers in the code shown; Create is the public entry point.
+        /// This constructor has no callers; Create is the public entry point.
         /// </summary>
         private SqlReader(string connectionString, string commandText, CommandType commandType)
         {
